@@ -1,0 +1,9 @@
+namespace CTimTransImportLib
+{
+    public interface ITransImportGUICOM
+    {
+        object us { get; set; }
+
+        bool Activate(string where);
+    }
+}
