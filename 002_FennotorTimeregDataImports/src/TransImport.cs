@@ -16,9 +16,6 @@ using Fennotor.Common.Utils.ObjectExtensions;
 
 namespace Fennotor.Timereg.Data.Imports {
 
-    public class BTimYearEndException : Exception { public BTimYearEndException(string msg) : base(msg) { } }
-
-
     public class TransImport {
 
         public IUniClientConnection Connection { get; set; }
@@ -222,14 +219,14 @@ namespace Fennotor.Timereg.Data.Imports {
                 }
             }
 
-            dynamic BTimReg3 = Activator.CreateInstance(Type.GetTypeFromProgID("BTimReg3Lib.BTimReg3"));
+            dynamic BTimReg3 = Microsoft.VisualBasic.Interaction.CreateObject("BTimReg3Lib.BTimReg3");
             BTimReg3.us = Connection.US;
             BTimReg3.RunningImport=true;
             if (!BTimReg3.Setup()) {
                 throw new BTimReg3SetupException(BTimReg3.m_error);
             }
 
-            dynamic BTimApproval = Activator.CreateInstance(Type.GetTypeFromProgID("BTimApprovalLib.BTimApproval"));
+            dynamic BTimApproval = Microsoft.VisualBasic.Interaction.CreateObject("BTimApprovalLib.BTimApproval");
             BTimApproval.us = Connection.US;
             if (!BTimApproval.Setup("TimApproval")) {
                 throw new BTimReg3SetupException("BTimApprovalLib: " + BTimApproval.m_error);
@@ -589,7 +586,7 @@ namespace Fennotor.Timereg.Data.Imports {
                     exprs.Add(string.Format("ISNULL(({0}), 0) AS {1}", field.ValidateQuery.Length > 0 ? field.ValidateQuery : "1", field.Name));
                 }
                 cmd.CommandText = Connection.Replacer.ReplaceString(string.Format("SELECT {0}", string.Join(", ", exprs)));
-                SqlDataReader dr = cmd.ExecuteReader();
+                var dr = cmd.ExecuteReader();
                 try {
                     if (!dr.Read()) return false;
                     for (int i = 0; i < dr.FieldCount; i++) {
