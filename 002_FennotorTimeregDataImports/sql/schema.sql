@@ -7,14 +7,14 @@ CREATE TABLE t.Import_Status (ID INT PRIMARY KEY, Locked TINYINT, UniUserId INT,
 INSERT INTO t.Import_Status (ID, Locked) VALUES (1, 0), (2, 0);
 CREATE TABLE t.Import_TransMain (ID INT AUTO_INCREMENT PRIMARY KEY, Import_ParentRef INT, EmployeeRef INT, TransDate DATETIME,
   Hours DECIMAL(10,2), OrderRef INT, Text VARCHAR(255), Import_DutyRef INT, ApprovalUserAgent VARCHAR(50), ApprovalUserName VARCHAR(100),
-  TransMainRef INT, Status INT, ImportStatusMessage TEXT);
+  TransMainRef INT, Status INT DEFAULT 0, ImportStatusMessage TEXT);
 CREATE TABLE t.Import_TransInvoice (ID INT AUTO_INCREMENT PRIMARY KEY, Import_TransMainRef INT, TransInvoiceRef INT,
   ArticleRef VARCHAR(30), Quantity DECIMAL(10,2), Price DECIMAL(10,2));
 CREATE TABLE t.Import_TransPayroll (ID INT AUTO_INCREMENT PRIMARY KEY, Import_TransMainRef INT, TransPayrollRef INT,
   GridColRef INT, Quantity DECIMAL(10,2));
 CREATE TABLE t.Import_Duty (ID INT AUTO_INCREMENT PRIMARY KEY, ImportExternalID VARCHAR(50), DutyRef INT, Name VARCHAR(100));
 CREATE TABLE t.Duty (ID INT PRIMARY KEY, Name VARCHAR(100));
-CREATE TABLE t.Import_Message (ID INT AUTO_INCREMENT PRIMARY KEY, TypeRef INT, Data TEXT, Status INT, ImportStatusMessage TEXT, DateImported DATETIME);
+CREATE TABLE t.Import_Message (ID INT AUTO_INCREMENT PRIMARY KEY, TypeRef INT, Data TEXT, Status INT DEFAULT 0, ImportStatusMessage TEXT, DateImported DATETIME);
 -- The payroll grid columns
 CREATE TABLE t.Payroll (ID INT PRIMARY KEY, Name VARCHAR(100));
 INSERT INTO t.Payroll VALUES (1, 'Timer'), (2, 'Overtid 50%');

@@ -38,7 +38,7 @@ namespace Fennotor.Timereg.Data.Imports.MessageHandlers
         /// </summary>
         protected T GetAttribute<T>(XElement parentElement, string parameterName, bool required = false, T defaultValue = default(T))
         {
-            Object result = GetAttribute(parentElement, parameterName, required, defaultValue);
+            Object result = GetAttribute(parentElement, parameterName, required, (Object)defaultValue);
             try
             {
                 return result.To<T>();
@@ -72,7 +72,7 @@ namespace Fennotor.Timereg.Data.Imports.MessageHandlers
         /// </summary>
         protected T GetElement<T>(XElement parentElement, string parameterName, bool required = false, T defaultValue = default(T))
         {
-            Object result = GetElement(parentElement, parameterName, required, defaultValue);
+            Object result = GetElement(parentElement, parameterName, required, (Object)defaultValue);
             try
             {
                 return result.To<T>();

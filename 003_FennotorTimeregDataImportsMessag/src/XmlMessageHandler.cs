@@ -423,7 +423,7 @@ namespace Fennotor.Timereg.Data.Imports.MessageHandlers
                     IList<int> existingContactIds = Connection.GetList<int>("SELECT ID FROM c..c_Contacts WHERE ISNULL(FK_Type,0) = 0 AND FK_ID = @1", kontonr);
                     if (existingContactIds.Count > 0)
                     {
-                        dynamic debCards = Activator.CreateInstance(Type.GetTypeFromProgID("uf_KundekortLib.uf_Kundekort"));
+                        dynamic debCards = Microsoft.VisualBasic.Interaction.CreateObject("uf_KundekortLib.uf_Kundekort");
                         debCards.us = Connection.US;
                         debCards.CurrentID = kontonr;
                         foreach (int existingContactId in existingContactIds)
