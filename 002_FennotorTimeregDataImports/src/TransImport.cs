@@ -320,7 +320,9 @@ namespace Fennotor.Timereg.Data.Imports {
                             iTransMainRef = parent.TransMainRef ?? 0;
                         }
                         else {
+                            itm.Status = 0;
                             itm.ImportStatusMessage = "Parent not imported yet.";
+                            UniT.SaveChanges();
                             tmpRows.Add(itm);
                             continue;
                         }
