@@ -13,7 +13,7 @@ namespace CTimTransImportLib
 {
     [ClassInterface(ClassInterfaceType.None)]
     [Guid("BFA82282-7FE6-4786-9D72-9A77084C2092"), ComVisible(true)]
-    public class TransImportGUICOM
+    public class TransImportGUICOM : ITransImportGUICOM
     {
         IUniClientConnection Connection { get; set; }
 
