@@ -1,5 +1,8 @@
+using System;
+using System.Data;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using Fennotor.Interop.UniV3.UserConnections;
 using UniHost;
 using Xunit;
@@ -22,6 +25,12 @@ namespace Tests
                 Assert.Equal(0, load.ExitCode);
             }
             return ConnectionHelper.CreateUniClientConnectionFromUS(new UserSession());
+        }
+
+        /// <summary>The values of the query's one row, DBNull as null.</summary>
+        public static object[] Row(this IUniClientConnection connection, string sql, params object[] args)
+        {
+            return connection.ExecuteDataTable(sql, args).Rows.Cast<DataRow>().Single().ItemArray.Select(v => v is DBNull ? null : v).ToArray();
         }
     }
 }

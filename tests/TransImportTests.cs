@@ -29,11 +29,6 @@ namespace Tests
             return import;
         }
 
-        object[] Row(string sql, params object[] args)
-        {
-            return connection.ExecuteDataTable(sql, args).Rows.Cast<DataRow>().Single().ItemArray.Select(v => v is DBNull ? null : v).ToArray();
-        }
-
         [Fact]
         public void QueryLoadsTheSelectedRowsOrderedByEmployee()
         {
@@ -70,16 +65,16 @@ namespace Tests
             connection.Execute("INSERT INTO t..Import_TransPayroll (Import_TransMainRef, GridColRef, Quantity) VALUES (1, 2, 7.5)");
             import.Import();
 
-            Assert.Equal(new object[] { 1, "OK", 1 }, Row("SELECT Status, ImportStatusMessage, TransMainRef FROM t..Import_TransMain WHERE ID = 1"));
+            Assert.Equal(new object[] { 1, "OK", 1 }, connection.Row("SELECT Status, ImportStatusMessage, TransMainRef FROM t..Import_TransMain WHERE ID = 1"));
             Assert.Equal(new object[] { 1, 0, 3, new DateTime(2026, 12, 1), 7.5m, 500, "Montering", 1, 1 },
-                Row("SELECT ID, ParentRef, EmployeeRef, TransDate, Hours, OrderRef, Text, DutyRef, GroupArchiveRef FROM ty..TransMain WHERE ID = 1"));
+                connection.Row("SELECT ID, ParentRef, EmployeeRef, TransDate, Hours, OrderRef, Text, DutyRef, GroupArchiveRef FROM ty..TransMain WHERE ID = 1"));
             Assert.Equal(new[] { "1/A1/2.00/100.00", "1/A2/1.00/50.00" }, connection.GetList<string>("SELECT CONCAT_WS('/', TransMainRef, ArticleRef, Quantity, Price) FROM ty..TransInvoice ORDER BY ID"));
-            Assert.Equal(new object[] { 1, 2, 7.5m }, Row("SELECT TransMainRef, GridColRef, Quantity FROM ty..TransPayroll"));
+            Assert.Equal(new object[] { 1, 2, 7.5m }, connection.Row("SELECT TransMainRef, GridColRef, Quantity FROM ty..TransPayroll"));
             Assert.Equal(new[] { 1, 2 }, connection.GetList<int>("SELECT TransInvoiceRef FROM t..Import_TransInvoice ORDER BY ID"));
-            Assert.Equal(new object[] { "mobil", "Kari" }, Row("SELECT UserAgent, UserName FROM ty..GroupArchive WHERE ID = 1"));
+            Assert.Equal(new object[] { "mobil", "Kari" }, connection.Row("SELECT UserAgent, UserName FROM ty..GroupArchive WHERE ID = 1"));
             // The second row's duty has the first one's ImportExternalID: it takes that duty, and its own import row goes
-            Assert.Equal(new object[] { 2, 1, 1 }, Row("SELECT TransMainRef, DutyRef, Import_DutyRef FROM ty..TransMain tm, t..Import_TransMain itm WHERE itm.ID = 2 AND tm.ID = 2"));
-            Assert.Equal(new object[] { 1, "Vakt" }, Row("SELECT * FROM t..Duty"));
+            Assert.Equal(new object[] { 2, 1, 1 }, connection.Row("SELECT TransMainRef, DutyRef, Import_DutyRef FROM ty..TransMain tm, t..Import_TransMain itm WHERE itm.ID = 2 AND tm.ID = 2"));
+            Assert.Equal(new object[] { 1, "Vakt" }, connection.Row("SELECT * FROM t..Duty"));
             Assert.Equal(1, connection.GetSQL<int>("SELECT COUNT(*) FROM t..Import_Duty"));
             Assert.Equal(new[] { 1, 2 }, events.Select(e => e.Row.ID));
             Assert.Equal(0, connection.GetSQL<int>("SELECT Locked FROM t..Import_Status WHERE ID = 1"));
@@ -141,7 +136,7 @@ namespace Tests
             Assert.Equal(new object[] { 4, -1, "Feil med lønnsdetaljer (gridcolref 0)" }, rows[3].ItemArray.Take(3));
             Assert.Equal(new object[] { 5, -3, 10 }, new[] { rows[4][0], rows[4][1], rows[4][3] });
             Assert.Equal(new object[] { 6, 1, "OK", 11 }, rows[5].ItemArray);
-            Assert.Equal(new object[] { 12, 8m }, Row("SELECT c.ParentRef, u.Hours FROM ty..TransMain c, ty..TransMain u WHERE c.ID = 13 AND u.ID = 11"));
+            Assert.Equal(new object[] { 12, 8m }, connection.Row("SELECT c.ParentRef, u.Hours FROM ty..TransMain c, ty..TransMain u WHERE c.ID = 13 AND u.ID = 11"));
             Assert.Equal(new[] { "11/NEW" }, connection.GetList<string>("SELECT CONCAT_WS('/', TransMainRef, ArticleRef) FROM ty..TransInvoice"));
             Assert.Equal(new[] { 10, 11, 12, 13 }, connection.GetList<int>("SELECT ID FROM ty..TransMain ORDER BY ID"));
         }
@@ -152,7 +147,7 @@ namespace Tests
             connection.Execute("UPDATE uniadmin..adm_Layout SET Content = REPLACE(Content, 'Text||Text', 'Text||Tekst') WHERE Name = 'TimTransImport'");
             var import = Load("(1, '2026-12-01', 2, NULL, 'Montering', NULL)");
             import.Import();
-            var row = Row("SELECT Status, ImportStatusMessage, TransMainRef FROM t..Import_TransMain");
+            var row = connection.Row("SELECT Status, ImportStatusMessage, TransMainRef FROM t..Import_TransMain");
             Assert.Equal(-1, row[0]);
             Assert.StartsWith("BTimReg3Lib - Noe gikk galt ved lagring av felt 'Tekst': ", (string)row[1]);
             Assert.Null(row[2]);
