@@ -61,6 +61,11 @@ namespace Fennotor.Timereg.UserInterfaces.Imports
         {
             TransImport.RowImported += (s, e) => Report(e.Row == null ? null : "Timer " + e.Row.ID + " (status " + e.Row.Status + ")", e.Row?.ImportStatusMessage, e.Exception);
             MessageImport.RowImported += (s, e) => Report(e.Row == null ? null : "Melding " + e.Row.ID + " (status " + e.Row.Status + ")", e.Row?.ImportStatusMessage, e.Exception);
+            Bind();
+        }
+
+        void Bind()
+        {
             TransGrid.DataSource = TransImport.CurrentData;
             MessageGrid.DataSource = MessageImport.CurrentData;
         }
@@ -76,8 +81,7 @@ namespace Fennotor.Timereg.UserInterfaces.Imports
                 Report("Feil", null, ex);
             }
             reload();
-            TransGrid.DataSource = TransImport.CurrentData;
-            MessageGrid.DataSource = MessageImport.CurrentData;
+            Bind();
         }
 
         /// <summary>A line of the list: what it is about, if anything, and the exception's message or else the message.</summary>

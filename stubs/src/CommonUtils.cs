@@ -46,10 +46,17 @@ namespace Fennotor.Common.Utils.ObjectExtensions
         /// </summary>
         public static T To<T>(this object value)
         {
-            Type type = Nullable.GetUnderlyingType(typeof(T));
-            if (value.IsNull() || (type != null && value as string == ""))
-                return default(T);
-            return (T)Convert.ChangeType(value, type ?? typeof(T), CultureInfo.InvariantCulture);
+            object result = value.To(typeof(T));
+            return result == null ? default(T) : (T)result;
+        }
+
+        /// <summary>As To&lt;T&gt; for a type known when it runs; null where To&lt;T&gt; gives default.</summary>
+        public static object To(this object value, Type type)
+        {
+            Type underlying = Nullable.GetUnderlyingType(type);
+            if (value.IsNull() || (underlying != null && value as string == ""))
+                return null;
+            return Convert.ChangeType(value, underlying ?? type, CultureInfo.InvariantCulture);
         }
 
         /// <summary>As To, but default instead of an exception.</summary>

@@ -5,8 +5,8 @@
  */
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.Linq;
+using Fennotor.Common.Utils.ObjectExtensions;
 using Fennotor.Interop.UniV3.UserConnections;
 
 namespace Fennotor.Interop.UniV3.Layouts
@@ -37,9 +37,7 @@ namespace Fennotor.Interop.UniV3.Layouts
                 foreach (var property in typeof(T).GetProperties())
                 {
                     string text = Text[property.Name, row];
-                    Type type = Nullable.GetUnderlyingType(property.PropertyType) ?? property.PropertyType;
-                    object value = text.Length == 0 && type != typeof(string) ? null : Convert.ChangeType(text, type, CultureInfo.InvariantCulture);
-                    property.SetValue(item, value, null);
+                    property.SetValue(item, text.Length == 0 && property.PropertyType != typeof(string) ? null : text.To(property.PropertyType), null);
                 }
                 yield return item;
             }
