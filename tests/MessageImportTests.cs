@@ -68,10 +68,10 @@ namespace Tests
         public void UpdateTableSetsEachColumnWhereItsConditionsHold()
         {
             connection.Execute("INSERT INTO c..ORDRE (Ordrenr, dim1, ms_avsluttet) VALUES (500, 1, NULL), (501, 1, -1)");
-            Import("<UpdateTable Table=\"c..ORDRE\" Where=\"Ordrenr &gt;= 500\"><Column Name=\"Tekst\">'Ny tekst'</Column>"
+            Import("<UpdateTable Table=\"c..ORDRE\" Where=\"Ordrenr &gt;= 500\"><Column Name=\"Tekst\">O'Brien vei 2</Column>"
                 + "<Column Name=\"dim1\" Where=\"ms_avsluttet IS NULL\">7</Column></UpdateTable>");
-            Assert.Equal(new object[] { "Ny tekst", 7 }, connection.Row("SELECT Tekst, dim1 FROM c..ORDRE WHERE Ordrenr = 500"));
-            Assert.Equal(new object[] { "Ny tekst", 1 }, connection.Row("SELECT Tekst, dim1 FROM c..ORDRE WHERE Ordrenr = 501"));
+            Assert.Equal(new object[] { "O'Brien vei 2", 7 }, connection.Row("SELECT Tekst, dim1 FROM c..ORDRE WHERE Ordrenr = 500"));
+            Assert.Equal(new object[] { "O'Brien vei 2", 1 }, connection.Row("SELECT Tekst, dim1 FROM c..ORDRE WHERE Ordrenr = 501"));
         }
 
         [Fact]

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.Data.Entity.Infrastructure;
 using System.Linq;
+using System.Threading.Tasks;
 using Fennotor.Common.Utils.Logs;
 using Fennotor.Interop.UniV3.UserConnections;
 using Fennotor.Timereg.Data.Imports;
@@ -139,6 +140,19 @@ namespace Tests
             Assert.Equal(new object[] { 12, 8m }, connection.Row("SELECT c.ParentRef, u.Hours FROM ty..TransMain c, ty..TransMain u WHERE c.ID = 13 AND u.ID = 11"));
             Assert.Equal(new[] { "11/NEW" }, connection.GetList<string>("SELECT CONCAT_WS('/', TransMainRef, ArticleRef) FROM ty..TransInvoice"));
             Assert.Equal(new[] { 10, 11, 12, 13 }, connection.GetList<int>("SELECT ID FROM ty..TransMain ORDER BY ID"));
+        }
+
+        [Fact]
+        public async Task TransactionThatCannotBeCreatedFailsItsRowAndTheImportEnds()
+        {
+            connection.Execute("ALTER TABLE ty..TransMain ADD Required INT NOT NULL");
+            var import = Load("(1, '2026-12-01', 2, NULL, NULL, NULL)");
+            var importing = Task.Run(() => import.Import());
+            Assert.Same(importing, await Task.WhenAny(importing, Task.Delay(TimeSpan.FromSeconds(60))));
+            await importing;
+            var row = connection.Row("SELECT Status, ImportStatusMessage FROM t..Import_TransMain");
+            Assert.Equal(-1, row[0]);
+            Assert.Contains("'Required'", (string)row[1]);
         }
 
         [Fact]

@@ -23,7 +23,7 @@ namespace CTimTransImportLib
             set { Connection = ConnectionHelper.CreateUniClientConnectionFromUS((dynamic)value); }
         }
 
-        private Assembly CurrentDomain_AssemblyResolve(object sender, ResolveEventArgs args)
+        private static Assembly CurrentDomain_AssemblyResolve(object sender, ResolveEventArgs args)
         {
             string folderPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
             string tryToLoadPath = Path.Combine(folderPath, new AssemblyName(args.Name).Name + ".dll");
@@ -73,6 +73,7 @@ namespace CTimTransImportLib
             _gui.MessageImport = msgImport;
             _gui.Setup();
             _gui.ShowDialog();
+            _gui.Dispose();
 
             return true;
         }

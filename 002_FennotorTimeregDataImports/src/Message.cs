@@ -171,8 +171,8 @@ namespace Fennotor.Timereg.Data.Imports
 					// TransImport is already running -> try to get name of process
 					IDictionary<String, Object> result = this.Connection.GetDict("SELECT * FROM t..Import_Status WHERE ID=2;");
 					// A null UniUserId is looked up as user 0.
-					String userName = this.Connection.GetSQL<string>("select Name from uniadmin..adm_User where ID=" + ((Int32?)result["UniUserId"] ?? 0).ToString() + ";");
-					this.OnRowImported(new MessageImportRowEventArgs(null, MessageRowStatus.None, new Exception("Importer kjører allerede som bruker «" + userName + "» på arbeidsstasjon «" + (String)(result["UserPcName"] ?? 0) + "».")));
+					String userName = this.Connection.GetSQL<string>("select Name from uniadmin..adm_User where ID=" + (result["UniUserId"] as Int32? ?? 0).ToString() + ";");
+					this.OnRowImported(new MessageImportRowEventArgs(null, MessageRowStatus.None, new Exception("Importer kjører allerede som bruker «" + userName + "» på arbeidsstasjon «" + (result["UserPcName"] ?? 0) + "».")));
 					import = false;
 				}
 			}

@@ -52,10 +52,11 @@ namespace Fennotor.Timereg.Data.Imports
 			{
 				string fieldName = field.Name;
 				// GetProperty returns null when TSource has no public property of that name, and
-				// the null is stored as it is.
+				// the null is stored as it is; Copy skips such a field. A null TableField looks up
+				// nothing.
 				PropertyInfo sourcePI = typeof(TSource).GetProperty(field.Name);
 				this.FieldToSourcePI.Add(field, sourcePI);
-				this.FieldToDestinationPI.Add(field, typeof(TDestination).GetProperty(field.TableField));
+				this.FieldToDestinationPI.Add(field, field.TableField == null ? null : typeof(TDestination).GetProperty(field.TableField));
 				// SaveName takes priority: a field with both SaveName and TableField goes only to
 				// SaveNameFields, and a field with neither is in neither list. SaveName must be
 				// non-null here, and TableField too when SaveName is empty.
@@ -72,7 +73,8 @@ namespace Fennotor.Timereg.Data.Imports
 
 		/// <summary>
 		/// Copies only DirectFields, reading the source property named Name and writing the
-		/// destination property named TableField; SaveNameFields are not written here.
+		/// destination property named TableField; SaveNameFields are not written here, nor a field
+		/// that either type lacks.
 		/// </summary>
 		public void Copy(TSource source, TDestination destination)
 		{
@@ -80,6 +82,8 @@ namespace Fennotor.Timereg.Data.Imports
 			{
 				PropertyInfo sourcePI = this.FieldToSourcePI[field];
 				PropertyInfo destinationPI = this.FieldToDestinationPI[field];
+				if (sourcePI == null || destinationPI == null)
+					continue;
 				destinationPI.SetValue(destination, sourcePI.GetValue(source, null) ?? null, null);
 			}
 		}

@@ -113,8 +113,8 @@ namespace Fennotor.Timereg.Data.Imports {
                     IDictionary<string, object> dict;
 
                     dict = Connection.GetDict("SELECT * FROM t..Import_Status WHERE ID=1;");
-                    var sUserName = Connection.GetSQL<string>("select Name from uniadmin..adm_User where ID=" + ((Int32)(dict["UniUserId"] ?? (Int32)0)).ToString() + ";");
-                    OnRowImported(new TransImportRowEventArgs(null, TransRowStatus.None, new Exception("Importer kjører allerede som bruker «" + sUserName + "» på arbeidsstasjon «" + (string)(dict["UserPcName"] ?? (Int32)0) + "».")));
+                    var sUserName = Connection.GetSQL<string>("select Name from uniadmin..adm_User where ID=" + (dict["UniUserId"] as Int32? ?? 0).ToString() + ";");
+                    OnRowImported(new TransImportRowEventArgs(null, TransRowStatus.None, new Exception("Importer kjører allerede som bruker «" + sUserName + "» på arbeidsstasjon «" + (dict["UserPcName"] ?? 0) + "».")));
                     bImportIsLocked = false;
                 }
             }
@@ -381,6 +381,7 @@ namespace Fennotor.Timereg.Data.Imports {
                         }
 
                         if (c == null) {
+                            int attempts = 0;
                             do {
                                 try {
                                     using (var tc = new TransactionScope(TransactionScopeOption.Required, TimeSpan.FromSeconds(30))) {
@@ -393,9 +394,18 @@ namespace Fennotor.Timereg.Data.Imports {
                                         tc.Complete();
                                     }
                                     break;
+                                } catch (Exception ex) when (++attempts == 3) {
+                                    itm.Status = -1;
+                                    itm.ImportStatusMessage = ex.ToString();
+                                    UniT.SaveChanges();
+                                    c = null;
+                                    break;
                                 } catch {
                                 }
                             } while (true);
+                            if (c == null) {
+                                continue;
+                            }
                         }
 
                         oTm.Copy(itm, c);
@@ -525,9 +535,9 @@ namespace Fennotor.Timereg.Data.Imports {
                     }
                 }
                 rows = tmpRows;
-                if (Connection.Execute("UPDATE t..Import_Status SET Locked=0,LastEdit=getdate(),UniUserId=NULL,UserPcName=NULL WHERE ID=1;") <= 0) {
-                    OnRowImported(new TransImportRowEventArgs(null, TransRowStatus.None, new Exception("Import_Status (1) change (unlock) failed.")));
-                }
+            }
+            if (Connection.Execute("UPDATE t..Import_Status SET Locked=0,LastEdit=getdate(),UniUserId=NULL,UserPcName=NULL WHERE ID=1;") <= 0) {
+                OnRowImported(new TransImportRowEventArgs(null, TransRowStatus.None, new Exception("Import_Status (1) change (unlock) failed.")));
             }
         }
 

@@ -5,6 +5,7 @@ using System.Xml.Linq;
 using System.Collections.Generic;
 using System.Xml.XPath;
 using System.Dynamic;
+using System.Text.RegularExpressions;
 
 
 
@@ -125,7 +126,8 @@ namespace Fennotor.Timereg.Data.Imports.MessageHandlers
                         break;
 
                     case "Order":
-                        HandleOrderElement(element);
+                        if (!HandleOrderElement(element))
+                            return false;
                         break;
 
                     case "Dimension":
@@ -133,7 +135,8 @@ namespace Fennotor.Timereg.Data.Imports.MessageHandlers
                         break;
 
                     case "Customer":
-                        HandleCustomerElement(element);
+                        if (HandleCustomerElement(element) < 0)
+                            return false;
                         break;
 
                 }
@@ -161,19 +164,33 @@ namespace Fennotor.Timereg.Data.Imports.MessageHandlers
             }
         }
 
+        // Names and conditions can't be parameters: a name is a table (db..table) or column name, and a
+        // condition compares columns with numbers or quoted text, joined by AND.
+        static readonly Regex SqlName = new Regex(@"^\w+(\.\.\w+)?$");
+        static readonly Regex SqlCondition = new Regex(@"^\s*(\w+\s*((=|<>|<=|>=|<|>)\s*(-?\d+(\.\d+)?|'[^'\\]*')|\s+IS\s+(NOT\s+)?NULL)\s*(AND\s+|$))*$", RegexOptions.IgnoreCase);
+
         /// <summary>
-        /// Runs one UPDATE statement per column element on the given table.
+        /// Runs one UPDATE statement per column element on the given table, with the element's text as
+        /// the value.
         /// </summary>
         void UpdateTable(XElement actionElement)
         {
             string table = this.GetAttribute<string>(actionElement, "Table", true);
             string tableWhere = this.GetAttribute<string>(actionElement, "Where", false, "");
+            if (!SqlName.IsMatch(table))
+                throw new XmlRequiredParameterMissingOrInvalidException(actionElement, "Table");
+            if (!SqlCondition.IsMatch(tableWhere))
+                throw new XmlRequiredParameterMissingOrInvalidException(actionElement, "Where");
 
             foreach (XElement columnElement in actionElement.Elements("Column"))
             {
                 string columnName = this.GetAttribute<string>(columnElement, "Name", true);
                 string columnWhere = this.GetAttribute<string>(columnElement, "Where", false, "");
                 string value = columnElement.Value;
+                if (!SqlName.IsMatch(columnName))
+                    throw new XmlRequiredParameterMissingOrInvalidException(columnElement, "Name");
+                if (!SqlCondition.IsMatch(columnWhere))
+                    throw new XmlRequiredParameterMissingOrInvalidException(columnElement, "Where");
 
                 string whereClause = tableWhere;
                 if (columnWhere.Length > 0)
@@ -181,8 +198,8 @@ namespace Fennotor.Timereg.Data.Imports.MessageHandlers
                 if (whereClause.Length > 0)
                     whereClause = "WHERE " + whereClause;
 
-                string sql = "UPDATE " + table + " SET " + columnName + " = " + value + " " + whereClause;
-                Connection.Execute(sql);
+                string sql = "UPDATE " + table + " SET " + columnName + " = @1 " + whereClause;
+                Connection.Execute(sql, value);
             }
         }
 
