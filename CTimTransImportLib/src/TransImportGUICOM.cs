@@ -66,7 +66,7 @@ namespace CTimTransImportLib
 
             var msgImport = new MessageImport(Connection);
             msgImport.Setup();
-            msgImport.Query = t => t.Import_Messages.Where(x => x.Status < 1);
+            msgImport.Query = t => t.Import_Messages.Where(x => x.Status < (int)MessageRowStatus.Imported);
 
             var _gui = new TransImportGUI(Connection);
             _gui.TransImport = transImport;

@@ -200,7 +200,7 @@ namespace Fennotor.Timereg.Data.Imports
 				this.UniT.Entry(item).Reload();
 				// Status 1 means imported; null counts as 0, and rows that failed earlier (-1) are
 				// tried again.
-				if ((item.Status ?? 0) != 1)
+				if ((item.Status ?? 0) != (int)MessageRowStatus.Imported)
 				{
 					int typeRef = item.TypeRef ?? 0;
 					// Rows without a handler for their TypeRef are left unchanged and not
@@ -212,7 +212,7 @@ namespace Fennotor.Timereg.Data.Imports
 							// If Handle returns false, the row is neither changed nor reported.
 							if (this.MessageHandlers[typeRef].Handle(typeRef, item.Data, null))
 							{
-								item.Status = 1;
+								item.Status = (int)MessageRowStatus.Imported;
 								item.ImportStatusMessage = "OK";
 								item.ImportException = null;
 								item.DateImported = requestedAt;
@@ -228,7 +228,7 @@ namespace Fennotor.Timereg.Data.Imports
 						{
 							// The failure is saved on the row and the loop goes on to the next
 							// message.
-							item.Status = -1;
+							item.Status = (int)MessageRowStatus.Failed;
 							item.ImportStatusMessage = exception.Message;
 							item.ImportException = exception;
 							this.UniT.SaveChanges();

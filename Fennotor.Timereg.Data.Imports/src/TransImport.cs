@@ -248,11 +248,11 @@ namespace Fennotor.Timereg.Data.Imports {
                         using (var tc = new TransactionScope(TransactionScopeOption.Required, TimeSpan.FromSeconds(30))) {
                             UniT.Entry(itm).Reload();
                             switch (itm.Status ?? 0) {
-                                case -2:
-                                case 1:
+                                case (int)TransRowStatus.Processing:
+                                case (int)TransRowStatus.Imported:
                                     continue;
                                 default:
-                                    itm.Status = -2;
+                                    itm.Status = (int)TransRowStatus.Processing;
                                     UniT.SaveChanges();
                                     tc.Complete();
                                     break;
@@ -260,13 +260,13 @@ namespace Fennotor.Timereg.Data.Imports {
                         }
                     }
                     catch (Exception ex) {
-                        itm.Status = -1;
+                        itm.Status = (int)TransRowStatus.Failed;
                         itm.ImportStatusMessage = ex.ToString();
                         continue;
                     }
 
                     if (ValidateRow(itm) == false) {
-                        itm.Status = -1;
+                        itm.Status = (int)TransRowStatus.Failed;
                         itm.ImportStatusMessage = "Ugyldige verdier";
                         UniT.SaveChanges();
                         continue;
@@ -300,7 +300,7 @@ namespace Fennotor.Timereg.Data.Imports {
                         }
                         if (bGridcolRefIsOk == false) {
                             strPayrollAction = "";
-                            itm.Status = -1;
+                            itm.Status = (int)TransRowStatus.Failed;
                             itm.ImportStatusMessage = "Feil med lønnsdetaljer (gridcolref 0)" + strPayrollAction;
                             UniT.SaveChanges();
                             continue;
@@ -320,7 +320,7 @@ namespace Fennotor.Timereg.Data.Imports {
                             iTransMainRef = parent.TransMainRef ?? 0;
                         }
                         else {
-                            itm.Status = 0;
+                            itm.Status = (int)TransRowStatus.None;
                             itm.ImportStatusMessage = "Parent not imported yet.";
                             UniT.SaveChanges();
                             tmpRows.Add(itm);
@@ -367,14 +367,14 @@ namespace Fennotor.Timereg.Data.Imports {
                                 }
 
                                 if (iGroupRefExists == true) {
-                                    itm.Status = -3;
+                                    itm.Status = (int)TransRowStatus.GroupsLocked;
                                     itm.ImportStatusMessage = "Timelinjen er allerede importert, og kan ikke reimporteres for den er godkjent/fakturert/utlønnet.";
                                     UniT.SaveChanges();
                                     continue;
                                 }
                             }
                             catch (Exception ex) {
-                                itm.Status = -1;
+                                itm.Status = (int)TransRowStatus.Failed;
                                 itm.ImportStatusMessage = ex.ToString();
                                 continue;
                             }
@@ -395,7 +395,7 @@ namespace Fennotor.Timereg.Data.Imports {
                                     }
                                     break;
                                 } catch (Exception ex) when (++attempts == 3) {
-                                    itm.Status = -1;
+                                    itm.Status = (int)TransRowStatus.Failed;
                                     itm.ImportStatusMessage = ex.ToString();
                                     UniT.SaveChanges();
                                     c = null;
@@ -417,7 +417,7 @@ namespace Fennotor.Timereg.Data.Imports {
                         try {
                             UniT.SaveChanges();
                         } catch (Exception ex) {
-                            itm.Status = -1;
+                            itm.Status = (int)TransRowStatus.Failed;
                             itm.ImportStatusMessage = ex.ToString();
                             continue;
                         }
@@ -509,7 +509,7 @@ namespace Fennotor.Timereg.Data.Imports {
                                 }
                             }
 
-                            itm.Status = 1;
+                            itm.Status = (int)TransRowStatus.Imported;
                             itm.ImportStatusMessage = "OK";
                             
                             uytdc.SaveChanges();
@@ -521,7 +521,7 @@ namespace Fennotor.Timereg.Data.Imports {
                         } catch (TransImportException ex) {
                             Logger.Add(LogEntryType.Warning, ex.Message, ex);
                             BTimReg3.Delete_ByIx(c.ID);
-                            itm.Status = -1;
+                            itm.Status = (int)TransRowStatus.Failed;
                             itm.TransMainRef = null;
                             itm.ImportStatusMessage = ex.Message;
                             if (Connection.Execute("UPDATE t..Import_Status SET LastEdit=getdate() WHERE ID=1;") <= 0) {
