@@ -30,8 +30,7 @@ namespace CTimTransImportLib
 
             try
             {
-                var asm = Assembly.LoadFrom(tryToLoadPath);
-                return asm;
+                return Assembly.LoadFrom(tryToLoadPath);
             }
             catch (Exception ex)
             {
@@ -68,12 +67,12 @@ namespace CTimTransImportLib
             msgImport.Setup();
             msgImport.Query = t => t.Import_Messages.Where(x => x.Status < (int)MessageRowStatus.Imported);
 
-            var _gui = new TransImportGUI(Connection);
-            _gui.TransImport = transImport;
-            _gui.MessageImport = msgImport;
-            _gui.Setup();
-            _gui.ShowDialog();
-            _gui.Dispose();
+            var gui = new TransImportGUI(Connection);
+            gui.TransImport = transImport;
+            gui.MessageImport = msgImport;
+            gui.Setup();
+            gui.ShowDialog();
+            gui.Dispose();
 
             return true;
         }

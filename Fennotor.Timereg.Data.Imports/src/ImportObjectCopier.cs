@@ -50,7 +50,6 @@ namespace Fennotor.Timereg.Data.Imports
 			this.FieldToDestinationPI = new Dictionary<ImportField, PropertyInfo>();
 			foreach (ImportField field in importFields)
 			{
-				string fieldName = field.Name;
 				// GetProperty returns null when TSource has no public property of that name, and
 				// the null is stored as it is; Copy skips such a field. A null TableField looks up
 				// nothing.
@@ -84,7 +83,7 @@ namespace Fennotor.Timereg.Data.Imports
 				PropertyInfo destinationPI = this.FieldToDestinationPI[field];
 				if (sourcePI == null || destinationPI == null)
 					continue;
-				destinationPI.SetValue(destination, sourcePI.GetValue(source, null) ?? null, null);
+				destinationPI.SetValue(destination, sourcePI.GetValue(source, null), null);
 			}
 		}
 	}

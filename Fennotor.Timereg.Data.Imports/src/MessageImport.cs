@@ -105,7 +105,7 @@ namespace Fennotor.Timereg.Data.Imports
 			if (this.Query != null)
 				this.CurrentData = this.Query(this.UniT).ToList();
 			else
-				this.CurrentData = this.UniT.Import_Messages.Select(x => x).ToList();
+				this.CurrentData = this.UniT.Import_Messages.ToList();
 		}
 
 		/// <summary>
@@ -161,7 +161,6 @@ namespace Fennotor.Timereg.Data.Imports
 					}
 					else
 					{
-						// Fail. Submit a new MessageImportRowEventArgs with null as row and status None and Exception = new Exception("...").
 						this.OnRowImported(new MessageImportRowEventArgs(null, MessageRowStatus.None, new Exception("Import_Status (2) change (lock) failed.")));
 						import = false;
 					}
@@ -178,7 +177,6 @@ namespace Fennotor.Timereg.Data.Imports
 			}
 			catch (Exception exception)
 			{
-				// Fail. Submit a new MessageImportRowEventArgs with null as row and status None and Exception = new Exception("...").
 				this.OnRowImported(new MessageImportRowEventArgs(null, MessageRowStatus.None, exception));
 			}
 			// False whenever the lock was not taken, including when locking threw.
@@ -245,7 +243,6 @@ namespace Fennotor.Timereg.Data.Imports
 			// the ten-minute release in Import.
 			if (this.Connection.Execute("UPDATE t..Import_Status SET Locked=0,LastEdit=getdate(),UniUserId=NULL,UserPcName=NULL WHERE ID=2;") <= 0)
 			{
-				// Fail. Submit a new MessageImportRowEventArgs with null as row and status None and Exception = new Exception("...").
 				this.OnRowImported(new MessageImportRowEventArgs(null, MessageRowStatus.None, new Exception("Import_Status (2) change (unlock) failed.")));
 			}
 		}

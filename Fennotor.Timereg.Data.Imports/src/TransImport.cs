@@ -63,9 +63,7 @@ namespace Fennotor.Timereg.Data.Imports {
         }
 
         protected void Layout2Fields(ImportFieldCollection importFieldCollection, string layoutName) {
-            UniLayout layout;
-
-            layout = UniLayout.Load(Connection, layoutName, "latData");
+            UniLayout layout = UniLayout.Load(Connection, layoutName, "latData");
 
             importFieldCollection.Clear();
 
@@ -110,9 +108,7 @@ namespace Fennotor.Timereg.Data.Imports {
                         bImportIsLocked = false;
                     }
                 } else {
-                    IDictionary<string, object> dict;
-
-                    dict = Connection.GetDict("SELECT * FROM t..Import_Status WHERE ID=1;");
+                    IDictionary<string, object> dict = Connection.GetDict("SELECT * FROM t..Import_Status WHERE ID=1;");
                     var sUserName = Connection.GetSQL<string>("select Name from uniadmin..adm_User where ID=" + (dict["UniUserId"] as Int32? ?? 0).ToString() + ";");
                     OnRowImported(new TransImportRowEventArgs(null, TransRowStatus.None, new Exception("Importer kjører allerede som bruker «" + sUserName + "» på arbeidsstasjon «" + (dict["UserPcName"] ?? 0) + "».")));
                     bImportIsLocked = false;
@@ -138,9 +134,7 @@ namespace Fennotor.Timereg.Data.Imports {
         private int GetMaxYearOfCustomer(int inClientRef) {
             string strSQL = "SELECT MAX(ac.year) maxyear FROM uniadmin..adm_Client ac WHERE ac.number = " + inClientRef.ToString() + ";";
             string result = "0";
-            DataTable dt = null;
-
-            dt = Connection.ExecuteDataTable(strSQL);
+            DataTable dt = Connection.ExecuteDataTable(strSQL);
             if (dt != null && dt.Rows.Count > 0) {
                 result = dt.Rows[0]["maxyear"].ToString();
             }
@@ -152,71 +146,56 @@ namespace Fennotor.Timereg.Data.Imports {
 
             UniT.SaveChanges();
 
-            int iStep = 1;
-            string strAction = "";
+            string strAction = "SELECT MAX(ac.year) maxyear FROM uniadmin..adm_Client ac WHERE ac.number = " + Connection.ClientNo.ToString() + ";";
             bool ok = false;
             string state = "";
 
-            int iYear = 0;
+            int iYear = Connection.ClientYear;
 
-            if (1 == iStep) {
-                strAction = "";
+            try {
+                int iMaxOfCustomerYear = GetMaxYearOfCustomer(Connection.ClientNo);
+                if (iMaxOfCustomerYear == iYear) {
+                    ok = true;
+                }
+            }
+            catch (Exception ex) {
+                state = strAction + "|" + iYear.ToString() + "|" + ex.ToString();
                 ok = false;
-                state = "";
+            }
+            if (ok != true) {
+                throw new BTimYearEndException("Import deaktivert fordi inneværende års  tilkobling er annerledes, enn maks året av klienten. " + state);
+            }
 
-                strAction = "SELECT MAX(ac.year) maxyear FROM uniadmin..adm_Client ac WHERE ac.number = " + Connection.ClientNo.ToString() + ";";
+            bool bYearEnded = false;
+            strAction = "";
 
-                iYear = Connection.ClientYear;
-
-                try {
-
-                    int iMaxOfCustomerYear = 0;
-
-                    iMaxOfCustomerYear = GetMaxYearOfCustomer(Connection.ClientNo);
-                    if (iMaxOfCustomerYear == iYear) {
-                        ok = true;
-                    }
-
+            try {
+                if (Connection.GetSQL<int>("SELECT TOP 1 ABS(ISNULL(s.IsYearEnded,0)) IsYearEnded FROM ty..System s;") == 1) {
+                    bYearEnded = true;
                 }
-                catch (Exception ex) {
-                    state = strAction + "|" + iYear.ToString() + "|" + ex.ToString();
-                    ok = false;
-                }
-                if (ok != true) {
-                    throw new BTimYearEndException("Import deaktivert fordi inneværende års  tilkobling er annerledes, enn maks året av klienten. " + state);
-                }
+            }
+            catch (Exception ex) {
+                strAction = ex.ToString();
+                bYearEnded = false;
+            }
+            if (bYearEnded) {
+                throw new BTimYearEndException("Import deaktivert fordi inneværende år er avsluttet. " + strAction);
+            }
 
-                bool bYearEnded = false;
-                strAction = "";
+            bool bHasImportedData = false;
+            strAction = "";
 
-                try {
-                    if (Connection.GetSQL<int>("SELECT TOP 1 ABS(ISNULL(s.IsYearEnded,0)) IsYearEnded FROM ty..System s;") == 1) {
-                        bYearEnded = true;
-                    }
+            try {
+                if (Connection.GetSQL<int>("SELECT TOP 1 ABS(ISNULL(s.HasImportedData,0)) HasImportedData FROM ty..System s;") == 1) {
+                    bHasImportedData = true;
                 }
-                catch (Exception ex) {
-                    strAction = ex.ToString();
-                    bYearEnded = false;
-                }
-                if (bYearEnded) {
-                    throw new BTimYearEndException("Import deaktivert fordi inneværende år er avsluttet. " + strAction);
-                }
-
-                bool bHasImportedData = false;
-                strAction = "";
-
-                try {
-                    if (Connection.GetSQL<int>("SELECT TOP 1 ABS(ISNULL(s.HasImportedData,0)) HasImportedData FROM ty..System s;") == 1) {
-                        bHasImportedData = true;
-                    }
-                }
-                catch (Exception ex) {
-                    strAction = ex.ToString();
-                    bHasImportedData = false;
-                }
-                if (bHasImportedData != true) {
-                    throw new BTimYearEndException("Import deaktivert fordi inneværende år ikke er satt opp og har ikke importert data. Trenger for å fullføre Timereg Oppsett. " + strAction);
-                }
+            }
+            catch (Exception ex) {
+                strAction = ex.ToString();
+                bHasImportedData = false;
+            }
+            if (bHasImportedData != true) {
+                throw new BTimYearEndException("Import deaktivert fordi inneværende år ikke er satt opp og har ikke importert data. Trenger for å fullføre Timereg Oppsett. " + strAction);
             }
 
             dynamic BTimReg3 = Microsoft.VisualBasic.Interaction.CreateObject("BTimReg3Lib.BTimReg3");
@@ -272,7 +251,6 @@ namespace Fennotor.Timereg.Data.Imports {
                         continue;
                     }
 
-                    string strPayrollAction = "";
                     if (itm.Import_TransPayroll.Count > 0) {
                         bool bGridcolRefIsOk = true;
                         foreach (var itmp in itm.Import_TransPayroll) {
@@ -299,9 +277,8 @@ namespace Fennotor.Timereg.Data.Imports {
                             }
                         }
                         if (bGridcolRefIsOk == false) {
-                            strPayrollAction = "";
                             itm.Status = (int)TransRowStatus.Failed;
-                            itm.ImportStatusMessage = "Feil med lønnsdetaljer (gridcolref 0)" + strPayrollAction;
+                            itm.ImportStatusMessage = "Feil med lønnsdetaljer (gridcolref 0)";
                             UniT.SaveChanges();
                             continue;
                         }
@@ -337,11 +314,11 @@ namespace Fennotor.Timereg.Data.Imports {
                                 int groupInvoiceRef = 0;
                                 int groupPayrollRef = 0;
 
-                                bool iGroupRefExists = false;
+                                bool bGroupRefExists = false;
                                 try {
                                     groupArchiveRef = (int)c.GroupArchiveRef;
                                     if (groupArchiveRef > 0) {
-                                        iGroupRefExists = true;
+                                        bGroupRefExists = true;
                                     }
                                 }
                                 catch {
@@ -350,7 +327,7 @@ namespace Fennotor.Timereg.Data.Imports {
                                 try {
                                     groupInvoiceRef = (int)c.GroupInvoiceRef;
                                     if (groupInvoiceRef > 0) {
-                                        iGroupRefExists = true;
+                                        bGroupRefExists = true;
                                     }
                                 }
                                 catch {
@@ -359,14 +336,14 @@ namespace Fennotor.Timereg.Data.Imports {
                                 try {
                                     groupPayrollRef = (int)c.GroupPayrollRef;
                                     if (groupPayrollRef > 0) {
-                                        iGroupRefExists = true;
+                                        bGroupRefExists = true;
                                     }
                                 }
                                 catch {
                                     groupPayrollRef = 0;
                                 }
 
-                                if (iGroupRefExists == true) {
+                                if (bGroupRefExists == true) {
                                     itm.Status = (int)TransRowStatus.GroupsLocked;
                                     itm.ImportStatusMessage = "Timelinjen er allerede importert, og kan ikke reimporteres for den er godkjent/fakturert/utlønnet.";
                                     UniT.SaveChanges();
@@ -497,8 +474,7 @@ namespace Fennotor.Timereg.Data.Imports {
                             }
 
                             if (itm.ApprovalUserAgent != null) {
-                                int groupRef = BTimApproval.CreateGroupArchive(
-                                );
+                                int groupRef = BTimApproval.CreateGroupArchive();
                                 if (!BTimApproval.SaveGroupArchive(
                                     groupRef,
                                     c.ID,
@@ -569,7 +545,7 @@ namespace Fennotor.Timereg.Data.Imports {
                     var fpi = typeof(Import_TransMain).GetProperty(fld.Name);
                     if (fpi == null) continue;
                     var fvalue = fpi.GetValue(importTransMain, null);
-                    cmd.Parameters.AddWithValue("@" + fpi.Name, (object)fvalue ?? (object)DBNull.Value);
+                    cmd.Parameters.AddWithValue("@" + fpi.Name, fvalue ?? DBNull.Value);
                 }
                 result = cmd.ExecuteScalar();
                 if (result == null) return false;
@@ -594,7 +570,7 @@ namespace Fennotor.Timereg.Data.Imports {
                         if (field.AllowNull) continue;
                         return false;
                     }
-                    cmd.Parameters.AddWithValue("@" + pi.Name, (object)value ?? (object)DBNull.Value);
+                    cmd.Parameters.AddWithValue("@" + pi.Name, value ?? DBNull.Value);
                     exprs.Add(string.Format("ISNULL(({0}), 0) AS {1}", field.ValidateQuery.Length > 0 ? field.ValidateQuery : "1", field.Name));
                 }
                 cmd.CommandText = Connection.Replacer.ReplaceString(string.Format("SELECT {0}", string.Join(", ", exprs)));
